@@ -2,8 +2,6 @@ using Plugin.Component.Cylinder.Parts;
 using BRAVANIA.Equipment.Parts;
 using BRAVANIA.Plugin.SDK;
 using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Plugin.SDK.Registration.Generated;
-using BRAVANIA.Plugin.SDK.Resources;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Plugin.Component.Cylinder;

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Plugin.Component.CodeReader.Abstractions;
 using BRAVANIA.Core.Abstractions;
 using BRAVANIA.Equipment.Capabilities;
+using BRAVANIA.Equipment.Operation;
 using BRAVANIA.Equipment.Parts;
 
 namespace Plugin.Component.CodeReader.Parts;
@@ -206,8 +207,8 @@ public sealed class TcpTriggerScanner : PartBase, ICodeReader
         => text.Replace("\\r", "\r", StringComparison.Ordinal)
               .Replace("\\n", "\n", StringComparison.Ordinal);
 
-    /// <summary>显式实现 ICodeReader 能力接口（默认超时 5 秒）。</summary>
-    ValueTask<EqpCommandResult> ICodeReader.ReadAsync(CancellationToken ct) => ReadAsCommandAsync(TimeSpan.FromSeconds(5), ct);
+    /// <summary>显式实现 ICodeReader 能力接口（转发至公开 ReadAsync）。</summary>
+    ValueTask<CodeReadResult> ICodeReader.ReadAsync(OperationHandle handle, TimeSpan timeout, CancellationToken ct) => ReadAsync(timeout, ct);
 
     string IEquipmentCapability.Reference => Reference;
 }

@@ -1,15 +1,9 @@
 using Newtonsoft.Json;
 using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Equipment.Contracts.Interfaces;
 using BRAVANIA.Flow.Abstractions.Values;
 using BRAVANIA.Flow.Models;
 using BRAVANIA.Flow.Contracts.Interfaces;
-using BRAVANIA.Flow.Shared.Models;
-using BRAVANIA.Foundation.Contracts.Enums;
-using BRAVANIA.Plugin.Abstractions.Context;
-using BRAVANIA.Variable.Contracts.Interfaces;
 using BRAVANIA.Variable.Models;
-using BRAVANIA.Variable.Shared.Abstractions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
