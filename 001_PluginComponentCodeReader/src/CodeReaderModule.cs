@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.Component.CodeReader.Nodes;
+using Plugin.Component.CodeReader.Services;
 using Prism.Ioc;
 using Prism.Modularity;
 using BRAVANIA.Equipment.Parts;
@@ -27,13 +28,15 @@ public class CodeReaderModule : IModule
         // share one instance.
         services.AddSingletonAlias<IPartTypeProvider, CodeReaderPartTypeProvider>();
         services.AddTransient<CodeReaderNode>();
+        services.AddSingleton<CodeReaderCommBinder>();
         ((IContainerExtension)containerRegistry).Populate(services);
     }
 
     /// <summary>
-    /// 初始化。
+    /// 初始化：启动读码器通讯绑定器。
     /// </summary>
     public void OnInitialized(IContainerProvider containerProvider)
     {
+        containerProvider.Resolve<CodeReaderCommBinder>().Start();
     }
 }

@@ -14,7 +14,7 @@ namespace Plugin.Component.CodeReader.Parts;
 /// <summary>
 /// 基于 TCP 通道的触发扫码枪部件；发送触发帧并等待回码帧。
 /// </summary>
-public sealed class TcpTriggerScanner : PartBase, ICodeReader
+public sealed class TcpTriggerScanner : PartBase, ICodeReader, ICodeReaderCommSink
 {
     private const string TriggerParam = "trigger";
     private const string FailureKeywordsParam = "failureKeywords";
@@ -209,6 +209,14 @@ public sealed class TcpTriggerScanner : PartBase, ICodeReader
 
     /// <summary>显式实现 ICodeReader 能力接口（转发至公开 ReadAsync）。</summary>
     ValueTask<CodeReadResult> ICodeReader.ReadAsync(OperationHandle handle, TimeSpan timeout, CancellationToken ct) => ReadAsync(timeout, ct);
+
+    /// <summary>切换通讯服务与通道；同一引用忽略，null 进入解绑态（无通道，不再发送）。</summary>
+    void ICodeReaderCommSink.AttachComm(ICommService? comm)
+    {
+        if (ReferenceEquals(Communication, comm)) return;
+        Communication = comm!;
+        Channel = comm?.GetChannel(GetPortKey("Channel"))!;
+    }
 
     string IEquipmentCapability.Reference => Reference;
 }
