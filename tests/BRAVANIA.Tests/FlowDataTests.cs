@@ -23,7 +23,6 @@ public class FlowDataTests
             TimeMs = new() { Source = "literal", Value = new LiteralValue { Type = VarType.Int, Value = 500 } },
             Di = new ResourceValue { ResourceId = "Io", Path = "X1" },
             DiExpectedValue = new() { Source = "literal", Value = new LiteralValue { Type = VarType.Bool, Value = true } },
-            Do = new ResourceValue { ResourceId = "Io", Path = "Y1" },
             DoExpectedValue = new() { Source = "variable", Value = new ResourceValue { ResourceId = "FlowVariable", Path = "flag" } },
             Left = new() { Source = "node", Value = new NodeOutRef { NodeId = NodeA, PortName = "Out" } },
             Operator = ">=",
@@ -37,6 +36,7 @@ public class FlowDataTests
         Assert.Equal(500, Assert.IsType<LiteralValue>(back.TimeMs!.Value).Value);
         Assert.Equal(NodeA, Assert.IsType<NodeOutRef>(back.Left!.Value).NodeId);
         Assert.Equal(("Io", "X1"), (back.Di!.ResourceId, back.Di.Path));
+        Assert.Null(back.Do);
         Assert.Throws<ArgumentException>(() => ContinuousMoveWaitConditionCodec.Deserialize(" "));
     }
 

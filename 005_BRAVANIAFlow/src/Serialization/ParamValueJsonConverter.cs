@@ -15,7 +15,7 @@ public sealed class ParamValueJsonConverter : JsonConverter
     public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer)
     {
         // Both null and empty values are written as JSON null, and ReadJson reads null back as
-        // None.
+        // None (or null for a property of a concrete subtype).
         if (value == null || value is ParamValue { IsEmpty: true })
         {
             writer.WriteNull();
@@ -57,8 +57,8 @@ public sealed class ParamValueJsonConverter : JsonConverter
     public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer)
     {
         // Only null is handled before loading; any other non-object token makes JObject.Load
-        // throw.
-        if (reader.TokenType == JsonToken.Null) return ParamValue.None;
+        // throw. Null reads back as None where the target type can hold it, else as null.
+        if (reader.TokenType == JsonToken.Null) return objectType.IsInstanceOfType(ParamValue.None) ? ParamValue.None : null;
         var obj = JObject.Load(reader);
         // May return null when "$kind" is missing or unknown.
         return FromJObject(obj);
