@@ -56,9 +56,6 @@ namespace BRAVANIA.Equipment.Capabilities
         /// <summary>A cancelled command.</summary>
         public static EqpCommandResult Cancelled(ResourceRef resource, string message)
             => new(EqpCommandStatus.Cancelled, "Cancelled", message, resource);
-
-        /// <inheritdoc />
-        public override string ToString() => $"{Status} {Code} {Message}".TrimEnd();
     }
 
     /// <summary>A capability of a piece of equipment.</summary>
