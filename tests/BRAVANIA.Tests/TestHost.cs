@@ -77,7 +77,7 @@ internal sealed class FakeScanner : IDisposable
                 lock (Triggers) Triggers.Add(Encoding.UTF8.GetString(buffer, 0, read));
                 if (reply != null) await stream.WriteAsync(Encoding.UTF8.GetBytes(reply));
             }
-            await stream.ReadAsync(buffer);
+            while (await stream.ReadAsync(buffer) > 0) { }
         });
     }
 
