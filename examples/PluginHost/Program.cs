@@ -66,9 +66,9 @@ Console.WriteLine(read.Success ? $"读码成功: {read.Output}" : $"读码失败
 var cylinder = container.Resolve<IDevicePartTree>().Tree.Find(devices.Parts.First(p => p.Type == "Cylinder").Path)!;
 var ctx = new ActionCtx(new OperationHandle());
 var extended = await ((ICylinderActions)cylinder).Extend(ctx, CancellationToken.None);
-Console.WriteLine($"气缸伸出: {extended.Status} {extended.Message}，状态 {((ICylinder)cylinder).State}");
+Console.WriteLine($"气缸伸出: {Show(extended)}，状态 {((ICylinder)cylinder).State}");
 var retracted = await ((ICylinderActions)cylinder).Retract(ctx, CancellationToken.None);
-Console.WriteLine($"气缸缩回: {retracted.Status} {retracted.Message}，状态 {((ICylinder)cylinder).State}");
+Console.WriteLine($"气缸缩回: {Show(retracted)}，状态 {((ICylinder)cylinder).State}");
 
 // Teaching: a new flow project from the bundled template.
 var project = container.Resolve<IFlowProjectTemplateProvider>().CreateFlowProject();
@@ -87,6 +87,8 @@ for (var i = 0; i < recipe.RecipeParts.Count; i++)
 }
 
 return 0;
+
+static string Show(EqpCommandResult result) => result.IsSuccess ? $"{result.Status}" : $"{result.Status} {result.Code} {result.Message}";
 
 /// <summary>The host's device file.</summary>
 internal sealed class DeviceFile
