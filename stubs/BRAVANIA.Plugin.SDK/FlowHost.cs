@@ -16,7 +16,6 @@ public sealed class ReflectionNodeMetadataCatalog(params Assembly[] assemblies) 
         .Where(entry => entry.Node != null)
         .ToDictionary(entry => entry.Node!.NodeType, entry => new NodeDescriptor
         {
-            NodeType = entry.Node!.NodeType,
             Parameters = entry.Type.GetProperties()
                 .Where(property => property.IsDefined(typeof(ParamAttribute)))
                 .Select(property => new ParamDescriptor { Name = property.Name, ClrType = property.PropertyType, Property = property })

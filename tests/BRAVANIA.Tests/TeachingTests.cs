@@ -92,8 +92,10 @@ public class TeachingTests
         Assert.Equal(3, Create(throws).AllFlows.Count());
         Assert.Contains(throws.Log.Lines, line => line.StartsWith("ERROR Teaching 流程模板加载异常"));
 
-        var noLog = Load(new FakeStorage(() => throw new InvalidOperationException("must not be called")), withLog: false);
+        var loaded = false;
+        var noLog = Load(new FakeStorage(() => { loaded = true; return null; }), withLog: false);
         Assert.Equal(3, Create(noLog).AllFlows.Count());
+        Assert.False(loaded);
     }
 
     [Fact]

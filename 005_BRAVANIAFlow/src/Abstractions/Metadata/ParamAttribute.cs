@@ -79,9 +79,6 @@ namespace BRAVANIA.Flow.Abstractions.Metadata
     /// </summary>
     public sealed class NodeDescriptor
     {
-        /// <summary>节点类型标识。</summary>
-        public string NodeType { get; init; } = string.Empty;
-
         /// <summary>参数描述。</summary>
         public IReadOnlyList<ParamDescriptor> Parameters { get; init; } = [];
     }
