@@ -158,12 +158,14 @@ public class FlowDataTests
         var scanner = new FlowResourceReferenceScanner();
         var flow = FlowWithResources();
         var parameters = flow.Nodes[0].Parameters;
+        parameters["Nested"] = new JObject { ["cfg"] = (string)parameters["Json"]! };
 
         var count = scanner.RebindResourceReferences(flow, new Dictionary<string, string> { ["X1"] = "X9", ["cam1"] = "cam2", ["X2"] = " " });
 
-        Assert.Equal(2, count);
+        Assert.Equal(3, count);
         Assert.Equal("X9", ((ResourceValue)parameters["Di"]!).Path);
         Assert.Contains("\"path\":\"cam2\"", (string)parameters["Json"]!);
+        Assert.Contains("\"path\":\"cam2\"", (string)((JObject)parameters["Nested"]!)["cfg"]!);
         Assert.Equal("X2", (string?)((JObject)parameters["Obj"]!)["path"]);
         Assert.Equal(0, scanner.RebindResourceReferences(flow, new Dictionary<string, string>()));
     }

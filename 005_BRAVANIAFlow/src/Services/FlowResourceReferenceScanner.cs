@@ -432,6 +432,16 @@ public sealed class FlowResourceReferenceScanner
                 return RebindJObject(jObject, replacements, visited);
             case JArray jArray:
                 return RebindJArray(jArray, replacements, visited);
+            // String JValues are rewritten in place, as the scan reads them; other JSON scalars
+            // stop at the JSON check.
+            case JValue jValue:
+                if (RebindJsonString(jValue.Value as string, replacements, out var replacedJson))
+                {
+                    jValue.Value = replacedJson;
+                    return true;
+                }
+
+                return false;
             case string text:
                 // Strings are immutable, so the rewritten JSON only takes effect when the caller
                 // stores the out value.
