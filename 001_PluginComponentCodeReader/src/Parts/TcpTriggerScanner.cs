@@ -117,6 +117,7 @@ public sealed class TcpTriggerScanner : PartBase, ICodeReader, ICodeReaderCommSi
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(timeout);
         var frame = new StringBuilder();
+        var decoder = Encoding.UTF8.GetDecoder();
         while (true)
         {
             ct.ThrowIfCancellationRequested();
@@ -139,8 +140,10 @@ public sealed class TcpTriggerScanner : PartBase, ICodeReader, ICodeReaderCommSi
             }
             if (chunk.Length == 0)
                 continue;
-            // Decoding each chunk separately can split a multi-byte UTF-8 character across chunks.
-            frame.Append(Encoding.UTF8.GetString(chunk));
+            // One decoder for the whole frame keeps a multi-byte UTF-8 character split across chunks
+            // whole.
+            var chars = new char[decoder.GetCharCount(chunk, 0, chunk.Length)];
+            frame.Append(chars, 0, decoder.GetChars(chunk, 0, chunk.Length, chars, 0));
             var text = frame.ToString();
             // A frame ends at the first chunk whose text ends in CR or LF; bytes after that line
             // within the same chunk stay in the returned text.

@@ -64,7 +64,14 @@ public sealed class CodeReaderCommBinder : IDisposable
             AttachFromTree();
 
             // 装备重载 -> 部件树整体换新 -> 再 attach 一次
-            _runtimeSubscription = _eventBus?.Subscribe<EqpRuntimeChangedEvent>(_ => AttachFromTree());
+            // 回调同样持锁并检查 _started，Stop 之后到达的事件不会再 attach
+            _runtimeSubscription = _eventBus?.Subscribe<EqpRuntimeChangedEvent>(_ =>
+            {
+                lock (_sync)
+                {
+                    if (_started) AttachFromTree();
+                }
+            });
         }
     }
 
@@ -88,7 +95,7 @@ public sealed class CodeReaderCommBinder : IDisposable
     public void Dispose() => Stop();
 
     /// <summary>
-    /// Runs on the event bus callback as well as under the Start lock; the part list is snapshotted
+    /// Runs under the lock, from Start and from the event bus callback; the part list is snapshotted
     /// with ToArray so a tree read failure is caught before any part is touched.
     /// </summary>
     private void AttachFromTree()
