@@ -19,7 +19,8 @@ namespace BRAVANIA.Variable.Evaluation
         public static double EvaluateInverse(string formula, double engValue) => Evaluate(formula, engValue);
 
         /// <summary>
-        /// Throws FormatException for syntax, an unknown name or a wrong argument count. Throws
+        /// Throws FormatException for syntax, an unknown name, a wrong argument count or a round
+        /// digit count outside 0 to 15. Throws
         /// InvalidOperationException when the result is NaN or infinite.
         /// </summary>
         public static double Evaluate(string formula, double input)
@@ -380,6 +381,7 @@ namespace BRAVANIA.Variable.Evaluation
                 return args.Count switch
                 {
                     1 => Math.Round(args[0]),
+                    2 when args[1] is < 0 or > 15 => throw CreateFormatException($"Function '{name}' expects 0 to 15 digits."),
                     2 => Math.Round(args[0], (int)args[1]),
                     _ => throw CreateFormatException($"Function '{name}' expects 1 or 2 arguments.")
                 };

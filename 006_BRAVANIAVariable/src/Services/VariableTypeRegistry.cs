@@ -27,9 +27,10 @@ public sealed class VariableTypeRegistry : IVariableTypeRegistry
     private readonly ConcurrentDictionary<VarType, string> _varTypeToTypeId = new();
 
     /// <summary>
-    /// Each cache is volatile and built lazily; building it twice in a race only costs repeated
-    /// work, since every build reads the same dictionaries.
+    /// Each cache is volatile and built lazily. Builds and clears both run under _cacheLock, so a
+    /// list built before a registration is never stored after that registration cleared it.
     /// </summary>
+    private readonly object _cacheLock = new();
     private volatile IReadOnlyList<VariableTypeDescriptor>? _cachedAll;
     private volatile IReadOnlyList<string>? _cachedTypeIds;
     private volatile IReadOnlyList<VarType>? _cachedVarTypes;
@@ -56,7 +57,7 @@ public sealed class VariableTypeRegistry : IVariableTypeRegistry
         // GetCategories can report an id with spaces.
         _categories[category.CategoryId.Trim()] = category;
         // Only the category list depends on categories, so the type caches are left in place.
-        _cachedCategories = null;
+        lock (_cacheLock) _cachedCategories = null;
     }
 
     /// <inheritdoc />
@@ -90,40 +91,43 @@ public sealed class VariableTypeRegistry : IVariableTypeRegistry
     /// <inheritdoc />
     public IReadOnlyList<VariableTypeCategoryInfo> GetCategories()
     {
-        var cached = _cachedCategories;
-        if (cached != null)
+        lock (_cacheLock)
         {
-            return cached;
-        }
-
-        // Categories used by types but never registered still appear, with their id as display
-        // name and sort order 50, between FlowControl (30) and Other (100).
-        var categoryIds = _types.Values
-            .Select(d => d.Category ?? "Other")
-            .Distinct(StringComparer.OrdinalIgnoreCase);
-        var map = new Dictionary<string, VariableTypeCategoryInfo>(StringComparer.OrdinalIgnoreCase);
-        foreach (var category in _categories.Values)
-        {
-            map[category.CategoryId] = category;
-        }
-
-        foreach (var id in categoryIds)
-        {
-            if (!map.ContainsKey(id))
+            var cached = _cachedCategories;
+            if (cached != null)
             {
-                map[id] = new VariableTypeCategoryInfo
-                {
-                    CategoryId = id,
-                    DisplayName = id,
-                    SortOrder = 50
-                };
+                return cached;
             }
-        }
 
-        return _cachedCategories = map.Values
-            .OrderBy(c => c.SortOrder)
-            .ThenBy(c => c.DisplayName, StringComparer.OrdinalIgnoreCase)
-            .ToArray();
+            // Categories used by types but never registered still appear, with their id as display
+            // name and sort order 50, between FlowControl (30) and Other (100).
+            var categoryIds = _types.Values
+                .Select(d => d.Category ?? "Other")
+                .Distinct(StringComparer.OrdinalIgnoreCase);
+            var map = new Dictionary<string, VariableTypeCategoryInfo>(StringComparer.OrdinalIgnoreCase);
+            foreach (var category in _categories.Values)
+            {
+                map[category.CategoryId] = category;
+            }
+
+            foreach (var id in categoryIds)
+            {
+                if (!map.ContainsKey(id))
+                {
+                    map[id] = new VariableTypeCategoryInfo
+                    {
+                        CategoryId = id,
+                        DisplayName = id,
+                        SortOrder = 50
+                    };
+                }
+            }
+
+            return _cachedCategories = map.Values
+                .OrderBy(c => c.SortOrder)
+                .ThenBy(c => c.DisplayName, StringComparer.OrdinalIgnoreCase)
+                .ToArray();
+        }
     }
 
     /// <inheritdoc />
@@ -204,16 +208,20 @@ public sealed class VariableTypeRegistry : IVariableTypeRegistry
 
     /// <inheritdoc />
     public IReadOnlyList<VariableTypeDescriptor> GetAll()
-        => _cachedAll ??= BuildSortedDescriptors();
+    {
+        lock (_cacheLock) return _cachedAll ??= BuildSortedDescriptors();
+    }
 
     /// <inheritdoc />
     public IReadOnlyList<string> GetTypeIds()
-        => _cachedTypeIds ??= GetAll().Select(d => d.TypeId).ToArray();
+    {
+        lock (_cacheLock) return _cachedTypeIds ??= GetAll().Select(d => d.TypeId).ToArray();
+    }
 
     /// <inheritdoc />
     public IReadOnlyList<VarType> GetRegisteredVarTypes()
     {
-        return _cachedVarTypes ??= GetAll()
+        lock (_cacheLock) return _cachedVarTypes ??= GetAll()
             .Where(d => d.VarType.HasValue)
             .Select(d => d.VarType!.Value)
             .Distinct()
@@ -258,9 +266,12 @@ public sealed class VariableTypeRegistry : IVariableTypeRegistry
 
     private void InvalidateCache()
     {
-        _cachedAll = null;
-        _cachedTypeIds = null;
-        _cachedVarTypes = null;
-        _cachedCategories = null;
+        lock (_cacheLock)
+        {
+            _cachedAll = null;
+            _cachedTypeIds = null;
+            _cachedVarTypes = null;
+            _cachedCategories = null;
+        }
     }
 }
