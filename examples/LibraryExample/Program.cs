@@ -30,7 +30,7 @@ Console.WriteLine($"保存参数: {JsonConvert.SerializeObject(data.Parameters, 
 Console.WriteLine($"比较 1.00005 == 1: {ValueComparer.Compare(1.00005, "1", "==", VarType.Double).IsMatched}");
 var binding = new ContinuousMoveWaitConditionBinding { Mode = "di", Di = new ResourceValue { ResourceId = "Io", Path = "X1" } };
 Console.WriteLine($"等待条件: {ContinuousMoveWaitConditionCodec.Serialize(binding)} -> {ContinuousMoveWaitConditionCodec.Deserialize(ContinuousMoveWaitConditionCodec.Serialize(binding)).Di!.Path}");
-var project = FlowProjectFolderReader.Load(args.Length > 0 ? args[0] : "004_PluginMachineTeaching/Templates/TeachingDemoFlow");
+var project = FlowProjectFolderReader.Load(args.Length > 0 ? args[0] : "Plugin.Machine.Teaching/Templates/TeachingDemoFlow");
 Console.WriteLine($"工程 {project.Name}: {string.Join(", ", project.AllFlows.Select(f => f.Name))}");
 var flow = new FlowDef { Nodes = [new FlowNodeData { Parameters = { ["Di"] = new ResourceValue { ResourceId = "Io", Path = "X1" }, ["Do"] = "{\"$kind\":\"Resource\",\"resourceId\":\"Io\",\"path\":\"Y1\"}" } }] };
 var scanner = new FlowResourceReferenceScanner();
