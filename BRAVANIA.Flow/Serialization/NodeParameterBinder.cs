@@ -264,8 +264,8 @@ public static class NodeParameterBinder
                 return true;
             // Any other enumerable is converted item by item through ToString, and null or blank
             // items are dropped.
-            case IEnumerable vine:
-                foreach (object? item in vine)
+            case IEnumerable sequence:
+                foreach (object? item in sequence)
                 {
                     string? s = item?.ToString()?.Trim();
                     if (!string.IsNullOrWhiteSpace(s)) values.Add(s);

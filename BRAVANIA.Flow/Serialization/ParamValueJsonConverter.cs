@@ -32,10 +32,10 @@ public sealed class ParamValueJsonConverter : JsonConverter
                 // serializer's own converters.
                 writer.WritePropertyName("value"); serializer.Serialize(writer, lit.Value);
                 break;
-            case NodeOutRef ref2:
+            case NodeOutRef nodeOut:
                 writer.WritePropertyName("$kind"); writer.WriteValue("NodeOut");
-                writer.WritePropertyName("nodeId"); writer.WriteValue(ref2.NodeId);
-                writer.WritePropertyName("port"); writer.WriteValue(ref2.PortName);
+                writer.WritePropertyName("nodeId"); writer.WriteValue(nodeOut.NodeId);
+                writer.WritePropertyName("port"); writer.WriteValue(nodeOut.PortName);
                 break;
             case ResourceValue resource:
                 writer.WritePropertyName("$kind"); writer.WriteValue("Resource");
