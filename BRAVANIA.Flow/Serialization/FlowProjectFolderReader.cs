@@ -106,9 +106,8 @@ public static class FlowProjectFolderReader
         {
             // The ParamValue converter must be present, or parameter payloads with "$kind" would
             // deserialize as plain objects.
-            T value = JsonConvert.DeserializeObject<T>(json, FlowJsonSerialization.CreateParamValueSettings())
-                      ?? throw new InvalidDataException($"Flow 文件根节点为空: {path}");
-            return value;
+            return JsonConvert.DeserializeObject<T>(json, FlowJsonSerialization.CreateParamValueSettings())
+                   ?? throw new InvalidDataException($"Flow 文件根节点为空: {path}");
         }
         catch (JsonException ex)
         {

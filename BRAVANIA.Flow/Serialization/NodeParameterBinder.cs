@@ -104,8 +104,7 @@ public static class NodeParameterBinder
 
         foreach (ParamDescriptor p in desc.Parameters)
         {
-            object? clr = p.Property.GetValue(node);
-            data.Parameters[p.Name] = clr;
+            data.Parameters[p.Name] = p.Property.GetValue(node);
         }
     }
 

@@ -102,9 +102,11 @@ public sealed class ParamValueJsonConverter : JsonConverter
                     PortName = (string?)obj["port"] ?? "Out"
                 };
             case "Resource":
-                string resourceId = (string?)obj["resourceId"] ?? string.Empty;
-                string path = (string?)obj["path"] ?? string.Empty;
-                return new ResourceValue { ResourceId = resourceId, Path = path };
+                return new ResourceValue
+                {
+                    ResourceId = (string?)obj["resourceId"] ?? string.Empty,
+                    Path = (string?)obj["path"] ?? string.Empty
+                };
             case "Expr":
                 return new ExpressionValue { Text = (string?)obj["text"] ?? string.Empty };
             // Unknown kinds return null, so each caller decides what to use instead.

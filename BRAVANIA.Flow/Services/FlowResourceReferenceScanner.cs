@@ -114,7 +114,7 @@ public sealed class FlowResourceReferenceScanner
         }
 
         var results = new List<FlowResourceReference>();
-        foreach (var node in flow.Nodes.Where(static node => node != null!))
+        foreach (var node in flow.Nodes.Where(static node => node != null))
         {
             foreach (var pair in node.Parameters.Where(static pair => pair.Value != null))
             {
@@ -154,8 +154,7 @@ public sealed class FlowResourceReferenceScanner
         // These cases come before the visited check. JObject and JArray track themselves, while
         // resources and strings are not tracked, so a repeated instance is reported each time it
         // is reached.
-        var current = value;
-        switch (current)
+        switch (value)
         {
             case ResourceValue resource:
                 AddResource(resource, location, results);
@@ -283,8 +282,7 @@ public sealed class FlowResourceReferenceScanner
         var index = 0;
         foreach (var item in enumerable)
         {
-            var current = item;
-            ScanValue(current, $"{location}[{index++}]", results, visited);
+            ScanValue(item, $"{location}[{index++}]", results, visited);
         }
     }
 
@@ -372,7 +370,7 @@ public sealed class FlowResourceReferenceScanner
         }
 
         var rebound = 0;
-        foreach (var node in flow.Nodes.Where(static node => node != null!))
+        foreach (var node in flow.Nodes.Where(static node => node != null))
         {
             // The keys are copied first because assigning node.Parameters[key] while enumerating
             // the dictionary would invalidate the enumerator.
@@ -414,8 +412,7 @@ public sealed class FlowResourceReferenceScanner
             return false;
         }
 
-        var current = value;
-        switch (current)
+        switch (value)
         {
             case ResourceValue resource:
                 if (TryGetReplacement(resource.Path, replacements, out var replacedResourcePath))
@@ -609,7 +606,7 @@ public sealed class FlowResourceReferenceScanner
         HashSet<object> visited)
     {
         var rebound = false;
-        foreach (var item in enumerable.Cast<object>())
+        foreach (var item in enumerable)
         {
             if (item == null)
             {
