@@ -7,7 +7,7 @@ using BRAVANIA.Flow.Actions;
 namespace Plugin.Component.Cylinder.Parts;
 
 /// <summary>
-/// 气缸部件（单控/双控共用，由端口基数区分）。SPEC §2.4 两阶段化：
+/// 气缸部件（单控/双控共用，由端口基数区分）。两阶段化：
 /// <list type="bullet">
 /// <item><b>输出端口（required）</b>：<see cref="Advance"/> = C{n}-{name}-DO01（推向动点，双控与单控共用）；
 ///   <see cref="Retract"/>（缩回，单控缺失）= DO02（双控）；单控 R 触点由物理双向弹簧天然充当归位动力。</item>

@@ -113,10 +113,10 @@ internal sealed class Machine : MachineDef
         {
             Id = TeachingIds.FlowProjectId,
             Name = "Teaching",
-            Version = "1.0.0",
+            Version = TeachingIds.FlowProjectVersion,
             Description = Loc.T( "Teaching.ProjectDescription", "XZ 双轴教学演示：初始化、复位与运行三个状态入口 Flow" ),
             MachineTypeId = MachineId,
-            MainFlowName = "运行循环",
+            MainFlowName = TeachingIds.Flows.Loop,
         };
 
         var station = new FlowStation
